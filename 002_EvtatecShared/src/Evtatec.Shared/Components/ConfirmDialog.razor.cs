@@ -1,0 +1,151 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Evtatec.Shared.Components;
+
+/// <summary>
+/// A modal question: an overlay, a card, two buttons.
+/// </summary>
+/// <remarks>
+/// <para>
+/// Escape and a click on the overlay both take the way out: cancel, and send
+/// nothing. A dialog carries no state to keep; it waits until opened and takes
+/// what it asks for as parameters.
+/// </para>
+/// <para>
+/// Opening it moves the focus into it, to the way out, so a keyboard or
+/// screen-reader user lands inside the modal. Text, not colour, tells the two
+/// buttons apart.
+/// </para>
+/// </remarks>
+public class ConfirmDialog : ComponentBase
+{
+    private ElementReference cancelButton;
+    private bool focusPending;
+
+    /// <inheritdoc />
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        if (!IsOpen)
+            return;
+
+        __builder.OpenElement(0, "div");
+        __builder.AddAttribute(1, "class", "dialog-backdrop");
+        __builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+
+        __builder.OpenElement(3, "div");
+        __builder.AddAttribute(4, "class", "dialog");
+        __builder.AddAttribute(5, "role", "alertdialog");
+        __builder.AddAttribute(6, "aria-modal", "true");
+        __builder.AddAttribute(7, "aria-labelledby", "dialog-title");
+        __builder.AddAttribute(8, "aria-describedby", "dialog-text");
+        __builder.AddEventStopPropagationAttribute(9, "onclick", true);
+        __builder.AddAttribute(10, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
+
+        __builder.OpenElement(11, "h2");
+        __builder.AddAttribute(12, "id", "dialog-title");
+        __builder.AddAttribute(13, "class", "dialog__title");
+        __builder.AddContent(14, Title);
+        __builder.CloseElement();
+        __builder.AddMarkupContent(15, "\n");
+
+        __builder.OpenElement(16, "p");
+        __builder.AddAttribute(17, "id", "dialog-text");
+        __builder.AddAttribute(18, "class", "dialog__text");
+        __builder.AddContent(19, Text);
+        __builder.CloseElement();
+        __builder.AddMarkupContent(20, "\n");
+
+        __builder.AddContent(21, ChildContent);
+        __builder.AddMarkupContent(22, "\n");
+
+        __builder.OpenElement(23, "div");
+        __builder.AddAttribute(24, "class", "dialog__actions");
+
+        __builder.OpenElement(25, "button");
+        __builder.AddAttribute(26, "type", "button");
+        __builder.AddAttribute(27, "class", "btn btn-secondary");
+        __builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+        __builder.AddAttribute(29, "disabled", Busy);
+        __builder.AddElementReferenceCapture(30, value => cancelButton = value);
+        __builder.AddContent(31, CancelLabel);
+        __builder.CloseElement();
+        __builder.AddMarkupContent(32, "\n");
+
+        __builder.OpenElement(33, "button");
+        __builder.AddAttribute(34, "type", "button");
+        __builder.AddAttribute(35, "class", "btn " + (Destructive ? "btn-danger" : "btn-primary"));
+        __builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Confirm));
+        __builder.AddAttribute(37, "disabled", Busy);
+        __builder.AddContent(38, ConfirmLabel);
+        __builder.CloseElement();
+
+        __builder.CloseElement();
+        __builder.CloseElement();
+        __builder.CloseElement();
+    }
+
+    /// <summary>The question.</summary>
+    [Parameter, EditorRequired]
+    public string Title { get; set; } = string.Empty;
+
+    /// <summary>What the dialog asks for, in a sentence.</summary>
+    [Parameter, EditorRequired]
+    public string Text { get; set; } = string.Empty;
+
+    /// <summary>Whether the question is being shown.</summary>
+    [Parameter]
+    public bool IsOpen { get; set; }
+
+    /// <summary>The confirming button — "Slet", "Use".</summary>
+    [Parameter, EditorRequired]
+    public string ConfirmLabel { get; set; } = string.Empty;
+
+    /// <summary>The cancelling button — "Annuller", "Lad vær".</summary>
+    [Parameter, EditorRequired]
+    public string CancelLabel { get; set; } = string.Empty;
+
+    /// <summary>Colours the button red, for the move that cannot be undone.</summary>
+    [Parameter]
+    public bool Destructive { get; set; } = true;
+
+    /// <summary>Kept open, disabled and waiting, while what was confirmed runs.</summary>
+    [Parameter]
+    public bool Busy { get; set; }
+
+    /// <summary>Asked when the button is pressed.</summary>
+    [Parameter]
+    public EventCallback OnConfirm { get; set; }
+
+    /// <summary>Asked on every way out that is not the button — cancel it all.</summary>
+    [Parameter]
+    public EventCallback OnCancel { get; set; }
+
+    /// <summary>Any additional content — for instance a field of the question.</summary>
+    [Parameter]
+    public RenderFragment? ChildContent { get; set; }
+
+    /// <inheritdoc />
+    protected override void OnParametersSet()
+    {
+        // While open, focus follows into the dialog once it has rendered.
+        focusPending = IsOpen;
+    }
+
+    /// <inheritdoc />
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (focusPending)
+        {
+            focusPending = false;
+            await cancelButton.FocusAsync();
+        }
+    }
+
+    private Task Confirm() => OnConfirm.InvokeAsync();
+
+    private Task Cancel() => Busy ? Task.CompletedTask : OnCancel.InvokeAsync();
+
+    private Task OnKeyDown(KeyboardEventArgs e) => e.Key == "Escape" ? Cancel() : Task.CompletedTask;
+}

@@ -1,0 +1,5 @@
+namespace Evtatec.Shared.Localization;
+
+public sealed class AppStrings
+{
+}

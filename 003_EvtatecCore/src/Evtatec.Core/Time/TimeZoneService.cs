@@ -1,0 +1,8 @@
+namespace Evtatec.Core.Time;
+
+public enum LocalTimeStatus
+{
+    Unique,
+    Ambiguous,
+    Skipped,
+}

@@ -1,0 +1,49 @@
+using Evtatec.Core.Events;
+using Evtatec.Core.Time;
+using NodaTime;
+
+namespace Evtatec.Core.Validation;
+
+/// <summary>Validates an event before it is stored. Pure; no database access.</summary>
+public static class EventValidator
+{
+    /// <summary>
+    /// Collects every problem with <paramref name="input"/>. When the input is otherwise valid and its date-time
+    /// exists on its zone, returns it through <paramref name="resolved"/>.
+    /// </summary>
+    public static IReadOnlyList<ValidationError> Validate(EventInput input, IDateTimeZoneProvider zones, out ZonedDateTime? resolved)
+    {
+        resolved = null;
+        var errors = new List<ValidationError>();
+
+        var name = input.Name?.Trim();
+        if (string.IsNullOrEmpty(name))
+            errors.Add(new ValidationError("Name", "required"));
+        else if (name.Length > 100)
+            errors.Add(new ValidationError("Name", "too_long"));
+
+        if (input.Description?.Trim().Length > 500)
+            errors.Add(new ValidationError("Description", "too_long"));
+
+        if (!IconCatalog.IsValid(input.IconKey))
+            errors.Add(new ValidationError("IconKey", "invalid_icon"));
+
+        if (input.LocalDateTime.Year is < 1900 or > 2200)
+            errors.Add(new ValidationError("LocalDateTime", "out_of_range"));
+
+        var zone = string.IsNullOrWhiteSpace(input.TimeZoneId) ? null : zones.GetZoneOrNull(input.TimeZoneId!);
+        if (zone is null)
+        {
+            errors.Add(new ValidationError("TimeZoneId", "unknown_time_zone"));
+        }
+        else if (errors.Count == 0)
+        {
+            if (EventTime.TryResolve(input.LocalDateTime, zone, input.PreferredOffset, out var moment))
+                resolved = moment;
+            else
+                errors.Add(new ValidationError("LocalDateTime", "skipped_local_time")); // doesn't exist in that zone
+        }
+
+        return errors;
+    }
+}
