@@ -1,0 +1,15 @@
+namespace Evtatec.Core.Events;
+
+public enum AlertKind
+{
+    Milestone,
+    Anniversary,
+    EventStart,
+    Countdown,
+}
+
+public enum FireKind
+{
+    DayBefore,
+    Reached,
+}

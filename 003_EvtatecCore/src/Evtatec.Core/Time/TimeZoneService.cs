@@ -1,8 +1,0 @@
-namespace Evtatec.Core.Time;
-
-public enum LocalTimeStatus
-{
-    Unique,
-    Ambiguous,
-    Skipped,
-}
