@@ -7,9 +7,3 @@ public enum AlertKind
     EventStart,
     Countdown,
 }
-
-public enum FireKind
-{
-    DayBefore,
-    Reached,
-}

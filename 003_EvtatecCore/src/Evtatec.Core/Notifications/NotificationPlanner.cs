@@ -63,5 +63,5 @@ public static class NotificationPlanner
 
     // The content tag (alert + target) plus the kind keeps the pair distinct, since a same-day
     // alert's eve reminder and ontime notification share a target.
-    private static string IdOf(NotificationContent content, FireKind kind) => $"{content.Tag}-{(kind == FireKind.EveReminder ? "d" : "r")}";
+    private static string IdOf(NotificationContent content, FireKind kind) => $"{content.Tag}-{(kind == FireKind.DayBefore ? "d" : "r")}";
 }

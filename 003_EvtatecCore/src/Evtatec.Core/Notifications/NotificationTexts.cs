@@ -23,7 +23,7 @@ public static class NotificationTexts
             AlertKind.Milestone => Milestone(Quantity(alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Days, german, culture), kind, german),
             AlertKind.Countdown => Countdown(Quantity(alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Days, german, culture), kind, german),
             AlertKind.Anniversary => Milestone(Anniversary(TimeCalculator.CompletedUnits(start, target, TimeUnit.Years), german), kind, german),
-            _ => kind == FireKind.EveReminder
+            _ => kind == FireKind.DayBefore
                 ? (german ? "Morgen ist es so weit." : "Tomorrow is the day.")
                 : (german ? "Jetzt ist es so weit! 🎉" : "The moment has come! 🎉"),
         };
@@ -39,13 +39,13 @@ public static class NotificationTexts
 
     // "Morgen: 30 Tage" / "30 days – congratulations! 🎉": the reached quantity.
     private static string Milestone(string what, FireKind kind, bool german) =>
-        kind == FireKind.EveReminder
+        kind == FireKind.DayBefore
             ? (german ? $"Morgen: {what}" : $"Tomorrow: {what}")
             : (german ? $"{what} – herzlichen Glückwunsch! 🎉" : $"{what} – congratulations! 🎉");
 
     // "Nur noch 30 Tage!" / "Only 30 days to go!": the unit phrased as what remains.
     private static string Countdown(string what, FireKind kind, bool german) =>
-        kind == FireKind.EveReminder
+        kind == FireKind.DayBefore
             ? (german ? $"Morgen: nur noch {what}" : $"Tomorrow: only {what} to go")
             : (german ? $"Nur noch {what}! ⏳" : $"Only {what} to go! ⏳");
 
