@@ -1,3 +1,4 @@
+using Evtatec.Core;
 using Evtatec.Core.Contracts;
 using Evtatec.Shared.Localization;
 using Evtatec.Shared.Services;

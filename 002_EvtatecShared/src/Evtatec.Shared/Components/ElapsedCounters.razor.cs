@@ -150,10 +150,10 @@ public class ElapsedCounters : ComponentBase, IDisposable
             }
         }
 
-        Add(breakdown.Years, TimeUnit.Year);
-        Add(breakdown.Months, TimeUnit.Month);
-        Add(breakdown.Weeks, TimeUnit.Week);
-        Add(breakdown.Days, TimeUnit.Day);
+        Add(breakdown.Years, TimeUnit.Years);
+        Add(breakdown.Months, TimeUnit.Months);
+        Add(breakdown.Weeks, TimeUnit.Weeks);
+        Add(breakdown.Days, TimeUnit.Days);
         return parts;
     }
 

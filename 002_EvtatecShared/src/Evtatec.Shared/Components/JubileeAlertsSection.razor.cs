@@ -48,7 +48,7 @@ public class JubileeAlertsSection : ComponentBase
     private bool remindDayBefore = true;
 
     private long? customValue;
-    private TimeUnit customUnit = TimeUnit.Day;
+    private TimeUnit customUnit = TimeUnit.Days;
     private AlertKind customKind = AlertKind.Countdown;
     private bool busy;
     private string? message;
@@ -239,8 +239,8 @@ public class JubileeAlertsSection : ComponentBase
         {
             builder.AddContent(107, Chip(Display.Quantity(L, preset.Value, preset.Unit), Exists(preset), () => AddJubileeAsync(preset)));
         }
-        builder.AddContent(108, Chip(L["Alerts_Anniversary"], Has(AlertKind.AnniversaryDate),
-            () => AddAsync(new AlertRequest(AlertKind.AnniversaryDate, null, null, remindDayBefore))));
+        builder.AddContent(108, Chip(L["Alerts_Anniversary"], Has(AlertKind.Anniversary),
+            () => AddAsync(new AlertRequest(AlertKind.Anniversary, null, null, remindDayBefore))));
         builder.CloseElement();
 
         builder.CloseElement();
@@ -305,7 +305,7 @@ public class JubileeAlertsSection : ComponentBase
             builder.AddContent(146, L["Alerts_Direction_Countdown"]);
             builder.CloseElement();
             builder.OpenElement(147, "option");
-            builder.AddAttribute(148, "value", AlertKind.DurationSince);
+            builder.AddAttribute(148, "value", AlertKind.Milestone);
             builder.AddContent(149, L["Alerts_Direction_After"]);
             builder.CloseElement();
             builder.CloseElement();
@@ -466,7 +466,7 @@ public class JubileeAlertsSection : ComponentBase
     };
 
     /// <summary>La direction d'un jubilé suggéré — compte à rebours pour un repère du futur, durée écoulée sinon.</summary>
-    private static AlertKind KindOf(JubileeSuggestion s) => s.IsCountdown ? AlertKind.Countdown : AlertKind.DurationSince;
+    private static AlertKind KindOf(JubileeSuggestion s) => s.IsCountdown ? AlertKind.Countdown : AlertKind.Milestone;
 
     private bool Exists(JubileeSuggestion s) => alerts.Any(
         a => a.Kind == KindOf(s) && a.Value == s.Value && a.Unit == s.Unit);
@@ -476,9 +476,9 @@ public class JubileeAlertsSection : ComponentBase
     /// <summary>Le libellé d'un rappel : « 113 jours après », « Dans 1 an », la date anniversaire, « Début de l'événement ».</summary>
     private string Label(AlertResponse alert) => alert.Kind switch
     {
-        AlertKind.DurationSince => Display.Quantity(L, alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Day),
-        AlertKind.Countdown => Display.Jubilee(L, alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Day, true),
-        AlertKind.AnniversaryDate => L["Alerts_Anniversary"],
+        AlertKind.Milestone => Display.Quantity(L, alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Days),
+        AlertKind.Countdown => Display.Jubilee(L, alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Days, true),
+        AlertKind.Anniversary => L["Alerts_Anniversary"],
         _ => L["Alerts_EventStart"]
     };
 
@@ -491,7 +491,7 @@ public class JubileeAlertsSection : ComponentBase
         }
 
         var moment = Display.Moment(fireAt.InZone(Preferences.TimeZone).LocalDateTime);
-        return alert.NextFireKind == FireKind.Reminder
+        return alert.NextFireKind == FireKind.DayBefore
             ? L["Alerts_NextReminder", moment]
             : L["Alerts_NextNotification", moment];
     }
@@ -509,7 +509,7 @@ public class JubileeAlertsSection : ComponentBase
             return;
         }
 
-        var kind = isFuture ? customKind : AlertKind.DurationSince;
+        var kind = isFuture ? customKind : AlertKind.Milestone;
         if (await AddAsync(new AlertRequest(kind, value, customUnit, RemindDayBefore: remindDayBefore)))
         {
             customValue = null;

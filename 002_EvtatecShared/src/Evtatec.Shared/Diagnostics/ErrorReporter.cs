@@ -176,7 +176,10 @@ public sealed class ErrorReporter(
             batch = [.. queue];
         }
 
-        var body = new ClientLogRequest(await GetInstallationIdAsync(), SessionId, client.Value, batch);
+        var app = UpdateMonitor.Current;
+        var info = new ClientInfo(client.Value.Platform, $"{app.Number} ({app.Build})", client.Value.OsVersion ?? string.Empty,
+            client.Value.Device, System.Globalization.CultureInfo.CurrentUICulture.Name, await GetInstallationIdAsync(), SessionId);
+        var body = new ClientLogRequest(info, batch);
         HttpResponseMessage response;
         try
         {

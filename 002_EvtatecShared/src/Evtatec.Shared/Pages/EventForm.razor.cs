@@ -27,6 +27,8 @@ public partial class EventForm : ComponentBase
 
     [Parameter] public Guid? Id { get; set; }
 
+    private bool IsEdit => Id is not null;
+
     // Form fields
     private string iconKey = "party";
     private string? name;

@@ -6,7 +6,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
-using ProfileRules = Evtatec.Core.Validation.ProfileRules;
+using Evtatec.Core.Contracts;
+using Evtatec.Core.Validation;
 using Profile = Evtatec.Core.Contracts.ProfileResponse;
 
 namespace Evtatec.Shared.Pages;
@@ -293,14 +294,14 @@ public class Settings : ComponentBase
         try
         {
             errors = new Dictionary<string, string[]>();
-            installationId = await Errors.InstallationIdAsync();
-            profile = await Profiles.GetAsync();
+            installationId = await Errors.GetInstallationIdAsync();
+            profile = await Profiles.GetProfileAsync();
             language = profile.Language;
             theme = profile.Theme;
-            automaticZone = profile.MarkTimeZoneId is null;
-            zoneId = profile.MarkTimeZoneId;
-            showEventName = profile.ShowEventName;
-            sendErrorReports = profile.SendErrorReports;
+            automaticZone = Preferences.TimeZoneSetting == AppPreferences.Automatic;
+            zoneId = automaticZone ? null : Preferences.TimeZoneSetting;
+            showEventName = profile.ShowEventNameInPush;
+            sendErrorReports = await Errors.IsEnabledAsync();
         }
         catch
         {
@@ -313,31 +314,32 @@ public class Settings : ComponentBase
         saveMessage = null;
         errors = new Dictionary<string, string[]>();
 
-        var result = await Profiles.SaveAsync(new ProfileSave
+        var zone = automaticZone ? AppPreferences.DeviceTimeZone.Id : zoneId ?? string.Empty;
+        try
         {
-            Language = language,
-            Theme = theme,
-            MarkTimeZoneId = automaticZone ? null : zoneId,
-            ShowEventName = showEventName,
-            SendErrorReports = sendErrorReports
-        });
+            profile = await Profiles.UpdateProfileAsync(new ProfileRequest(zone, language, theme, showEventName));
+        }
+        catch (ApiException ex)
+        {
+            if (ex.Errors.TryGetValue("TimeZoneId", out var codes) && codes.Contains(ValidationCodes.UnknownTimeZone))
+            {
+                automaticZone = false;
+                StateHasChanged();
+            }
 
-        if (result.Value is not null)
-        {
-            profile = result.Value;
-            Preferences.Apply(result.Value);
-            await Preferences.SaveLocalAsync(result.Value);
-            saveMessage = L["Settings_Saved"];
+            errors = ex.Errors;
+            saveMessage = L["Settings_SaveFailed"];
             return;
         }
 
-        if (result.ProblemCode == ProblemCodes.TimeZoneUnknown)
+        await Errors.SetEnabledAsync(sendErrorReports);
+        if (await Preferences.SaveAsync(language, theme, automaticZone ? AppPreferences.Automatic : zone))
         {
-            automaticZone = false;
-            StateHasChanged();
+            // The UI comes back in the new language.
+            AppPreferences.ApplyCulture(language);
+            Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
         }
 
-        errors = result.Errors;
-        saveMessage = L["Settings_SaveFailed"];
+        saveMessage = L["Settings_Saved"];
     }
 }

@@ -14,10 +14,10 @@ public static class Display
     /// <summary>Units for unit-based presentations, largest first.</summary>
     public static IReadOnlyList<TimeUnit> CounterUnits { get; } =
     [
-        TimeUnit.Day,
-        TimeUnit.Hour,
-        TimeUnit.Minute,
-        TimeUnit.Second,
+        TimeUnit.Days,
+        TimeUnit.Hours,
+        TimeUnit.Minutes,
+        TimeUnit.Seconds,
     ];
 
     /// <summary>Formats a number in the current culture.</summary>
@@ -52,7 +52,7 @@ public static class Display
             long value = countdown
                 ? TimeCalculator.RemainingUnits(start, now, unit)
                 : TimeCalculator.CompletedUnits(start, now, unit);
-            if (value > 0 || unit == TimeUnit.Second)
+            if (value > 0 || unit == TimeUnit.Seconds)
             {
                 return countdown
                     ? l["Countdown_QuantityInline", Quantity(l, value, unit)]

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Evtatec.Core.Formatting;
 using NodaTime;
 
 namespace Evtatec.Shared.Services;

@@ -348,7 +348,7 @@ public sealed class DeviceEventStore : IEventStore
             }
 
             var moment = EventTime.Reresolve(
-                stored.LocalDateTime, zone, Offset.FromSeconds(stored.OffsetSeconds), ref offsetChanged);
+                stored.LocalDateTime, zone, Offset.FromSeconds(stored.OffsetSeconds), out offsetChanged);
             if (offsetChanged)
             {
                 stored.OffsetSeconds = moment.Offset.Seconds;
