@@ -77,6 +77,11 @@ public static class MauiProgram
         // Start monitoring for crashes from the moment the app comes up.
         app.Services.GetRequiredService<ErrorReporter>().Start();
 
+        // Replan the notifications on every change, and once now.
+        var notifications = app.Services.GetRequiredService<DeviceNotifications>();
+        notifications.Start();
+        _ = notifications.SyncAsync();
+
         return app;
     }
 
