@@ -21,6 +21,6 @@ public sealed record EventListEntry(EventResponse Event, JubileeSuggestion? Next
     {
         ZonedDateTime start = Display.Start(item);
         JubileeSuggestion? next = JubileeSuggester.Suggest(start, now, 1).FirstOrDefault();
-        return new EventListEntry(item, next, next is null && start.ToInstant() > now ? start.ToInstant() : null);
+        return new EventListEntry(item, next, start.ToInstant() > now ? start.ToInstant() : null);
     }
 }

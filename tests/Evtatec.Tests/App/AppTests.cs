@@ -1,0 +1,210 @@
+using System.Globalization;
+using Bunit;
+using Bunit.TestDoubles;
+using Evtatec;
+using Evtatec.Core;
+using Evtatec.Core.Contracts;
+using Evtatec.Core.Events;
+using Evtatec.Shared.Components;
+using Evtatec.Shared.Pages;
+using Evtatec.Shared.Services;
+using Evtatec.Shared.Services.Device;
+using Evtatec.WinUI;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using NodaTime;
+
+namespace Evtatec.Tests.App;
+
+/// <summary>The jobs of the app as MauiProgram composes it; bUnit's renderer stands in for the web view.</summary>
+public sealed class AppTests : IAsyncLifetime
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("evtatec-app-").FullName;
+    private readonly BunitContext context = new();
+    private readonly IServiceProvider services;
+
+    public AppTests()
+    {
+        Environment.SetEnvironmentVariable("EVTATEC_DATA", folder);
+        Environment.SetEnvironmentVariable("EVTATEC_PICK_FILE", null);
+        services = MauiProgram.CreateMauiApp().Services;
+        AppPreferences.ApplyCulture("en");
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(services);
+        // Scoped per web view: they take the renderer's JS runtime, which the host hands in.
+        context.Services.AddScoped(sp => new AppPreferences(services.GetRequiredService<IPreferenceStorage>(), sp.GetRequiredService<IJSRuntime>()));
+        context.Services.AddScoped<IProfileStore>(sp => new DeviceProfileStore(sp.GetRequiredService<AppPreferences>(), services.GetRequiredService<DeviceNotificationSettings>()));
+        // DataImport asks its IServiceProvider, which does not look in the fallback.
+        context.Services.AddSingleton(services.GetRequiredService<IFileOpener>());
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        await context.DisposeAsync();
+        Directory.Delete(folder, true);
+    }
+
+    private IEventStore Store => services.GetRequiredService<IEventStore>();
+
+    private static EventRequest Request(string name, int year, ulong? version = null) =>
+        new(name, null, "party", new LocalDateTime(year, 6, 1, 12, 0), "Europe/Berlin", null, version);
+
+    private string Uri => context.Services.GetRequiredService<NavigationManager>().Uri;
+
+    [Fact]
+    public async Task The_list_starts_empty_then_shows_the_spotlight_sorts_and_searches_from_eight_events()
+    {
+        var home = context.Render<Home>();
+        home.WaitForAssertion(() => Assert.Contains("No events yet", home.Markup));
+
+        await Store.CreateEventAsync(Request("Wedding", 2015));
+        await Store.CreateEventAsync(Request("Moon landing", 2069));
+        home = context.Render<Home>();
+        home.WaitForAssertion(() => Assert.Contains("Moon landing", home.Find(".spotlight").TextContent));
+        Assert.Empty(home.FindAll(".list-search__input"));
+
+        home.Find(".list-sort__select").Change("name");
+        Assert.Equal(["Moon landing", "Wedding"], home.FindAll("a.event-row").Select(r => r.TextContent.Contains("Wedding") ? "Wedding" : "Moon landing"));
+
+        for (var i = 0; i < 6; i++)
+            await Store.CreateEventAsync(Request($"Birthday {i}", 2000 + i));
+        home = context.Render<Home>();
+        home.WaitForAssertion(() => home.Find(".list-search__input").Input("MOON"));
+        Assert.Single(home.FindAll("a.event-row"));
+    }
+
+    [Fact]
+    public async Task An_event_is_created_through_the_form_and_an_empty_name_is_refused()
+    {
+        var form = context.Render<EventForm>();
+        form.WaitForAssertion(() => form.Find("#moment"));
+        form.Find("#moment").Change("2020-02-29T18:00:00");
+        form.Find("form").Submit();
+        form.WaitForAssertion(() => Assert.Contains("Required.", form.Find(".field-error").TextContent));
+        Assert.Empty(await Store.GetEventsAsync());
+
+        form.Find("#name").Change("Leap day");
+        form.Find("form").Submit();
+        form.WaitForAssertion(() => Assert.Single(Store.GetEventsAsync().Result));
+        var saved = (await Store.GetEventsAsync()).Single();
+        Assert.Equal(("Leap day", new LocalDateTime(2020, 2, 29, 18, 0)), (saved.Name, saved.LocalDateTime));
+        Assert.EndsWith($"/event/{saved.Id}", Uri);
+    }
+
+    [Fact]
+    public async Task An_event_is_edited_and_a_stale_version_is_a_conflict()
+    {
+        var ev = await Store.CreateEventAsync(Request("Wedding", 2015));
+        var form = context.Render<EventForm>(p => p.Add(x => x.Id, ev.Id));
+        form.WaitForAssertion(() => Assert.Equal("Wedding", form.Find("#name").GetAttribute("value")));
+
+        form.Find("#name").Change("Our wedding");
+        form.Find("form").Submit();
+        form.WaitForAssertion(() => Assert.Equal("Our wedding", Store.GetEventAsync(ev.Id).Result.Name));
+
+        var stale = context.Render<EventForm>(p => p.Add(x => x.Id, ev.Id));
+        stale.WaitForAssertion(() => stale.Find("#name"));
+        await Store.UpdateEventAsync(ev.Id, Request("Changed elsewhere", 2015, 2));
+        stale.Find("form").Submit();
+        stale.WaitForAssertion(() => Assert.Contains("This event was changed elsewhere.", stale.Markup));
+        Assert.Equal("Changed elsewhere", (await Store.GetEventAsync(ev.Id)).Name);
+    }
+
+    [Fact]
+    public async Task Settings_are_saved_and_an_unknown_manual_zone_is_refused()
+    {
+        var settings = context.Render<Settings>();
+        settings.WaitForAssertion(() => settings.Find("input[value=dark]"));
+        settings.Find("input[value=dark]").Change(true);
+        settings.Find("input[value=de]").Change(true);
+        var switches = settings.FindAll("input[role=switch]");
+        switches[0].Change(false); // the time zone follows the device
+        settings.Find("#settings-timezone").Change("Mars/Olympus");
+        settings.Find("form").Submit();
+        settings.WaitForAssertion(() => Assert.Contains("Unknown time zone.", settings.Find(".field-error").TextContent));
+        var preferences = services.GetRequiredService<IPreferenceStorage>();
+        Assert.Null(await preferences.GetAsync("evtatec.theme"));
+
+        settings.Find("#settings-timezone").Change("Asia/Tokyo");
+        settings.FindAll("input[role=switch]")[1].Change(false); // event names
+        settings.FindAll("input[role=switch]")[2].Change(false); // error reports
+        settings.Find("form").Submit();
+        settings.WaitForAssertion(() => Assert.Equal("dark", preferences.GetAsync("evtatec.theme").Result));
+
+        Assert.Equal(("de", "Asia/Tokyo"), (await preferences.GetAsync("evtatec.language"), await preferences.GetAsync("evtatec.timezone")));
+        Assert.Equal("false", await preferences.GetAsync("evtatec.notifications.showEventName"));
+        Assert.Equal("off", await preferences.GetAsync("evtatec.errorreports"));
+        Assert.Equal("de-DE", CultureInfo.DefaultThreadCurrentUICulture?.Name);
+        Assert.True(context.Services.GetRequiredService<BunitNavigationManager>().History.First().Options.ForceLoad);
+        AppPreferences.ApplyCulture("en");
+    }
+
+    [Fact]
+    public async Task Data_is_exported_imported_to_add_or_replace_and_deleted()
+    {
+        var kept = await Store.CreateEventAsync(Request("Wedding", 2015));
+        var section = context.Render<DeviceDataSection>();
+        section.WaitForAssertion(() => section.Find(".btn-secondary"));
+
+        section.Find(".btn-secondary").Click();
+        var exported = Path.Combine(folder, "Shared", "evtatec-export.json");
+        section.WaitForAssertion(() => Assert.True(File.Exists(exported)));
+        Assert.True(ExportFile.TryRead(await File.ReadAllTextAsync(exported), out var export));
+
+        var other = export.Events[0] with { Id = Guid.NewGuid(), Name = "Other" };
+        var file = Path.Combine(folder, "import.json");
+        await File.WriteAllTextAsync(file, System.Text.Json.JsonSerializer.Serialize(export with { Events = [.. export.Events, other] }, EvtatecJson.CreateOptions()));
+        Environment.SetEnvironmentVariable("EVTATEC_PICK_FILE", file);
+
+        async Task ImportAsync(bool replace, string expected)
+        {
+            section.FindAll("button").First(b => b.TextContent.Contains("Import")).Click();
+            section.WaitForAssertion(() => section.Find("input[name=import-mode]"));
+            if (replace)
+                section.FindAll("input[name=import-mode]")[1].Change(true);
+            section.Find(".dialog .btn-primary, .dialog .btn-danger").Click();
+            section.WaitForAssertion(() => Assert.Contains(expected, section.Markup));
+        }
+
+        await ImportAsync(false, "Imported 1 events, skipped 1.");
+        Assert.Equal(2, (await Store.GetEventsAsync()).Count);
+        await ImportAsync(true, "2 imported, 0 skipped");
+        Assert.Equal(2, (await Store.GetEventsAsync()).Count);
+
+        section.Find(".btn--danger").Click();
+        section.Find(".dialog .btn-danger").Click();
+        section.WaitForAssertion(() => Assert.Contains("All events have been deleted.", section.Markup));
+        Assert.Empty(await Store.GetEventsAsync());
+        Assert.Contains(kept.Id, export.Events.Select(e => e.Id));
+    }
+
+    [Fact]
+    public void The_test_notification_is_shown()
+    {
+        var setup = context.Render<PushSetup>(p => p.Add(x => x.ShowTest, true));
+        setup.WaitForElement("button").Click();
+
+        setup.WaitForAssertion(() => Assert.Contains("A test notification is on its way.", setup.Markup));
+        Assert.Contains("Notifications are working.", File.ReadAllText(Path.Combine(folder, "AppData", "notifications.json")));
+    }
+
+    [Fact]
+    public async Task A_notification_launch_argument_opens_the_event_page()
+    {
+        var ev = await Store.CreateEventAsync(Request("Wedding", 2015));
+        await Store.CreateAlertAsync(ev.Id, new AlertRequest(AlertKind.Anniversary, null, null, false));
+        var notifications = services.GetRequiredService<DeviceNotifications>();
+        await notifications.SyncAsync();
+        var launch = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "AppData", "notifications.json")))
+            .RootElement[0].GetProperty("Launch").GetString();
+
+        var routes = context.Render<Routes>();
+        services.GetRequiredService<NavigationRequests>().Request(WindowsNotificationPlatform.PathFromArguments($"Evtatec.exe {launch}")!);
+
+        routes.WaitForAssertion(() => Assert.Equal("Wedding", routes.Find("h1").TextContent));
+        Assert.EndsWith($"/event/{ev.Id}", Uri);
+    }
+}
