@@ -66,13 +66,13 @@ public sealed class AppTests : IAsyncLifetime
         home.WaitForAssertion(() => Assert.Contains("Moon landing", home.Find(".spotlight").TextContent));
         Assert.Empty(home.FindAll(".list-search__input"));
 
-        home.Find(".list-sort__select").Change("name");
+        await home.Find(".list-sort__select").ChangeAsync(new() { Value = "name" });
         Assert.Equal(["Moon landing", "Wedding"], home.FindAll("a.event-row").Select(r => r.TextContent.Contains("Wedding") ? "Wedding" : "Moon landing"));
 
         for (var i = 0; i < 6; i++)
             await Store.CreateEventAsync(Request($"Birthday {i}", 2000 + i));
         home = context.Render<Home>();
-        home.WaitForAssertion(() => home.Find(".list-search__input").Input("MOON"));
+        await home.WaitForElement(".list-search__input").InputAsync(new() { Value = "MOON" });
         Assert.Single(home.FindAll("a.event-row"));
     }
 
@@ -81,15 +81,14 @@ public sealed class AppTests : IAsyncLifetime
     {
         var form = context.Render<EventForm>();
         form.WaitForAssertion(() => form.Find("#moment"));
-        form.Find("#moment").Change("2020-02-29T18:00:00");
-        form.Find("form").Submit();
+        await form.Find("#moment").ChangeAsync(new() { Value = "2020-02-29T18:00:00" });
+        await form.Find("form").SubmitAsync();
         form.WaitForAssertion(() => Assert.Contains("Required.", form.Find(".field-error").TextContent));
         Assert.Empty(await Store.GetEventsAsync());
 
-        form.Find("#name").Change("Leap day");
-        form.Find("form").Submit();
-        form.WaitForAssertion(() => Assert.Single(Store.GetEventsAsync().Result));
-        var saved = (await Store.GetEventsAsync()).Single();
+        await form.Find("#name").ChangeAsync(new() { Value = "Leap day" });
+        await form.Find("form").SubmitAsync();
+        var saved = Assert.Single(await Store.GetEventsAsync());
         Assert.Equal(("Leap day", new LocalDateTime(2020, 2, 29, 18, 0)), (saved.Name, saved.LocalDateTime));
         Assert.EndsWith($"/event/{saved.Id}", Uri);
     }
@@ -101,14 +100,14 @@ public sealed class AppTests : IAsyncLifetime
         var form = context.Render<EventForm>(p => p.Add(x => x.Id, ev.Id));
         form.WaitForAssertion(() => Assert.Equal("Wedding", form.Find("#name").GetAttribute("value")));
 
-        form.Find("#name").Change("Our wedding");
-        form.Find("form").Submit();
-        form.WaitForAssertion(() => Assert.Equal("Our wedding", Store.GetEventAsync(ev.Id).Result.Name));
+        await form.Find("#name").ChangeAsync(new() { Value = "Our wedding" });
+        await form.Find("form").SubmitAsync();
+        Assert.Equal("Our wedding", (await Store.GetEventAsync(ev.Id)).Name);
 
         var stale = context.Render<EventForm>(p => p.Add(x => x.Id, ev.Id));
         stale.WaitForAssertion(() => stale.Find("#name"));
         await Store.UpdateEventAsync(ev.Id, Request("Changed elsewhere", 2015, 2));
-        stale.Find("form").Submit();
+        await stale.Find("form").SubmitAsync();
         stale.WaitForAssertion(() => Assert.Contains("This event was changed elsewhere.", stale.Markup));
         Assert.Equal("Changed elsewhere", (await Store.GetEventAsync(ev.Id)).Name);
     }
@@ -118,21 +117,21 @@ public sealed class AppTests : IAsyncLifetime
     {
         var settings = context.Render<Settings>();
         settings.WaitForAssertion(() => settings.Find("input[value=dark]"));
-        settings.Find("input[value=dark]").Change(true);
-        settings.Find("input[value=de]").Change(true);
+        await settings.Find("input[value=dark]").ChangeAsync(new() { Value = true });
+        await settings.Find("input[value=de]").ChangeAsync(new() { Value = true });
         var switches = settings.FindAll("input[role=switch]");
-        switches[0].Change(false); // the time zone follows the device
-        settings.Find("#settings-timezone").Change("Mars/Olympus");
-        settings.Find("form").Submit();
+        await switches[0].ChangeAsync(new() { Value = false }); // the time zone follows the device
+        await settings.Find("#settings-timezone").ChangeAsync(new() { Value = "Mars/Olympus" });
+        await settings.Find("form").SubmitAsync();
         settings.WaitForAssertion(() => Assert.Contains("Unknown time zone.", settings.Find(".field-error").TextContent));
         var preferences = services.GetRequiredService<IPreferenceStorage>();
         Assert.Null(await preferences.GetAsync("evtatec.theme"));
 
-        settings.Find("#settings-timezone").Change("Asia/Tokyo");
-        settings.FindAll("input[role=switch]")[1].Change(false); // event names
-        settings.FindAll("input[role=switch]")[2].Change(false); // error reports
-        settings.Find("form").Submit();
-        settings.WaitForAssertion(() => Assert.Equal("dark", preferences.GetAsync("evtatec.theme").Result));
+        await settings.Find("#settings-timezone").ChangeAsync(new() { Value = "Asia/Tokyo" });
+        await settings.FindAll("input[role=switch]")[1].ChangeAsync(new() { Value = false }); // event names
+        await settings.FindAll("input[role=switch]")[2].ChangeAsync(new() { Value = false }); // error reports
+        await settings.Find("form").SubmitAsync();
+        Assert.Equal("dark", await preferences.GetAsync("evtatec.theme"));
 
         Assert.Equal(("de", "Asia/Tokyo"), (await preferences.GetAsync("evtatec.language"), await preferences.GetAsync("evtatec.timezone")));
         Assert.Equal("false", await preferences.GetAsync("evtatec.notifications.showEventName"));
@@ -149,7 +148,7 @@ public sealed class AppTests : IAsyncLifetime
         var section = context.Render<DeviceDataSection>();
         section.WaitForAssertion(() => section.Find(".btn-secondary"));
 
-        section.Find(".btn-secondary").Click();
+        await section.Find(".btn-secondary").ClickAsync(new());
         var exported = Path.Combine(folder, "Shared", "evtatec-export.json");
         section.WaitForAssertion(() => Assert.True(File.Exists(exported)));
         Assert.True(ExportFile.TryRead(await File.ReadAllTextAsync(exported), out var export));
@@ -161,11 +160,11 @@ public sealed class AppTests : IAsyncLifetime
 
         async Task ImportAsync(bool replace, string expected)
         {
-            section.FindAll("button").First(b => b.TextContent.Contains("Import")).Click();
+            await section.FindAll("button").First(b => b.TextContent.Contains("Import")).ClickAsync(new());
             section.WaitForAssertion(() => section.Find("input[name=import-mode]"));
             if (replace)
-                section.FindAll("input[name=import-mode]")[1].Change(true);
-            section.Find(".dialog .btn-primary, .dialog .btn-danger").Click();
+                await section.FindAll("input[name=import-mode]")[1].ChangeAsync(new() { Value = true });
+            await section.Find(".dialog .btn-primary, .dialog .btn-danger").ClickAsync(new());
             section.WaitForAssertion(() => Assert.Contains(expected, section.Markup));
         }
 
@@ -174,18 +173,18 @@ public sealed class AppTests : IAsyncLifetime
         await ImportAsync(true, "2 imported, 0 skipped");
         Assert.Equal(2, (await Store.GetEventsAsync()).Count);
 
-        section.Find(".btn--danger").Click();
-        section.Find(".dialog .btn-danger").Click();
+        await section.Find(".btn--danger").ClickAsync(new());
+        await section.Find(".dialog .btn-danger").ClickAsync(new());
         section.WaitForAssertion(() => Assert.Contains("All events have been deleted.", section.Markup));
         Assert.Empty(await Store.GetEventsAsync());
         Assert.Contains(kept.Id, export.Events.Select(e => e.Id));
     }
 
     [Fact]
-    public void The_test_notification_is_shown()
+    public async Task The_test_notification_is_shown()
     {
         var setup = context.Render<PushSetup>(p => p.Add(x => x.ShowTest, true));
-        setup.WaitForElement("button").Click();
+        await setup.WaitForElement("button").ClickAsync(new());
 
         setup.WaitForAssertion(() => Assert.Contains("A test notification is on its way.", setup.Markup));
         Assert.Contains("Notifications are working.", File.ReadAllText(Path.Combine(folder, "AppData", "notifications.json")));

@@ -66,8 +66,8 @@ public sealed class EventDetailTests : IAsyncLifetime
         Assert.Contains("151", page.Find(".counters").TextContent);
         Assert.Contains("4 months", page.Find(".breakdown__parts").TextContent);
 
-        page.Find(".button-row .btn--danger").Click();
-        page.Find(".dialog .btn-danger").Click();
+        await page.Find(".button-row .btn--danger").ClickAsync(new());
+        await page.Find(".dialog .btn-danger").ClickAsync(new());
 
         Assert.Empty(await store.GetEventsAsync());
         Assert.Equal("http://localhost/", context.Services.GetRequiredService<NavigationManager>().Uri);
@@ -78,18 +78,18 @@ public sealed class EventDetailTests : IAsyncLifetime
     {
         var (ev, page) = await OpenAsync();
 
-        page.Find(".suggestion").Click();
-        page.Find(".chip").Click();
-        page.Find("form.custom-alert").Submit();
+        await page.Find(".suggestion").ClickAsync(new());
+        await page.Find(".chip").ClickAsync(new());
+        await page.Find("form.custom-alert").SubmitAsync();
         page.WaitForAssertion(() => Assert.Equal("Required.", page.Find(".field-error").TextContent));
         Assert.Equal(2, await AlertCountAsync(ev.Id));
 
-        page.Find("#custom-value").Change("2000");
-        page.Find("form.custom-alert").Submit();
+        await page.Find("#custom-value").ChangeAsync(new() { Value = "2000" });
+        await page.Find("form.custom-alert").SubmitAsync();
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".alert-list__item").Count));
         Assert.Equal(3, await AlertCountAsync(ev.Id));
 
-        page.Find(".icon-btn--danger").Click();
+        await page.Find(".icon-btn--danger").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".alert-list__item").Count));
         Assert.Equal(2, await AlertCountAsync(ev.Id));
     }
