@@ -34,7 +34,7 @@ public sealed class AppTests : IAsyncLifetime
         context.Services.AddFallbackServiceProvider(services);
         // Scoped per web view: they take the renderer's JS runtime, which the host hands in.
         context.Services.AddScoped(sp => new AppPreferences(services.GetRequiredService<IPreferenceStorage>(), sp.GetRequiredService<IJSRuntime>()));
-        context.Services.AddScoped<IProfileStore>(sp => new DeviceProfileStore(sp.GetRequiredService<AppPreferences>(), services.GetRequiredService<DeviceNotificationSettings>()));
+        context.Services.AddScoped<IProfileStore>(sp => new DeviceProfileStore(sp.GetRequiredService<AppPreferences>(), services.GetRequiredService<DeviceNotificationSettings>(), services.GetRequiredService<IPreferenceStorage>()));
         // DataImport asks its IServiceProvider, which does not look in the fallback.
         context.Services.AddSingleton(services.GetRequiredService<IFileOpener>());
     }
@@ -113,8 +113,11 @@ public sealed class AppTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Settings_are_saved_and_an_unknown_manual_zone_is_refused()
+    public async Task Settings_are_saved_and_replan_the_toasts_and_an_unknown_manual_zone_is_refused()
     {
+        var ev = await Store.CreateEventAsync(Request("Wedding", 2015));
+        await Store.CreateAlertAsync(ev.Id, new AlertRequest(AlertKind.Anniversary, null, null, false));
+        var toasts = Path.Combine(folder, "AppData", "notifications.json");
         var settings = context.Render<Settings>();
         settings.WaitForAssertion(() => settings.Find("input[value=dark]"));
         await settings.Find("input[value=dark]").ChangeAsync(new() { Value = true });
@@ -126,12 +129,15 @@ public sealed class AppTests : IAsyncLifetime
         settings.WaitForAssertion(() => Assert.Contains("Unknown time zone.", settings.Find(".field-error").TextContent));
         var preferences = services.GetRequiredService<IPreferenceStorage>();
         Assert.Null(await preferences.GetAsync("evtatec.theme"));
+        settings.WaitForAssertion(() => Assert.Contains(" anniversary", File.ReadAllText(toasts)));
 
         await settings.Find("#settings-timezone").ChangeAsync(new() { Value = "Asia/Tokyo" });
         await settings.FindAll("input[role=switch]")[1].ChangeAsync(new() { Value = false }); // event names
         await settings.FindAll("input[role=switch]")[2].ChangeAsync(new() { Value = false }); // error reports
         await settings.Find("form").SubmitAsync();
         Assert.Equal("dark", await preferences.GetAsync("evtatec.theme"));
+        settings.WaitForAssertion(() => Assert.Contains(". Jahrestag", File.ReadAllText(toasts)));
+        Assert.DoesNotContain("Wedding", File.ReadAllText(toasts));
 
         Assert.Equal(("de", "Asia/Tokyo"), (await preferences.GetAsync("evtatec.language"), await preferences.GetAsync("evtatec.timezone")));
         Assert.Equal("false", await preferences.GetAsync("evtatec.notifications.showEventName"));

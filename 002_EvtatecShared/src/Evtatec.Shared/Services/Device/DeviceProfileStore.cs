@@ -8,7 +8,8 @@ namespace Evtatec.Shared.Services.Device;
 /// <summary>Profile + the toast-only preference, entirely on the device.</summary>
 public sealed class DeviceProfileStore(
     AppPreferences preferences,
-    DeviceNotificationSettings notifications) : IProfileStore
+    DeviceNotificationSettings notifications,
+    IPreferenceStorage storage) : IProfileStore
 {
     public async Task<ProfileResponse> GetProfileAsync(CancellationToken ct = default)
     {
@@ -33,8 +34,9 @@ public sealed class DeviceProfileStore(
                 errors.GroupBy(e => e.Field).ToDictionary(g => g.Key, g => g.Select(e => e.Code).ToArray()));
         }
 
-        // Time zone and language come from the device pickers and are already
-        // in AppPreferences.
+        // Time zone and language come from the device pickers and go to
+        // AppPreferences; the language is stored first so the replan uses it.
+        await storage.SetAsync(AppPreferences.LanguageKey, request.Language);
         await notifications.SaveAsync(request.ShowEventNameInPush);
 
         return await GetProfileAsync(ct);
