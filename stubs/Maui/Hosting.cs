@@ -136,6 +136,8 @@ namespace Microsoft.Extensions.DependencyInjection
         /// <summary>The web view's components run as interactive server components at their selectors.</summary>
         public static IServiceCollection AddMauiBlazorWebView(this IServiceCollection services)
         {
+            // The circuit pause on eviction asks for the component state services.
+            services.AddRazorComponents();
             services.AddServerSideBlazor(options =>
             {
                 foreach (var component in BlazorWebViewServer.Served)
