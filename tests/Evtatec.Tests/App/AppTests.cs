@@ -104,6 +104,12 @@ public sealed class AppTests : IAsyncLifetime
         await form.Find("form").SubmitAsync();
         Assert.Equal("Our wedding", (await Store.GetEventAsync(ev.Id)).Name);
 
+        // The same page goes on to a missing event, then to a new one.
+        form.Render(p => p.Add(x => x.Id, Guid.NewGuid()));
+        form.WaitForAssertion(() => Assert.Contains("This event could not be found.", form.Markup));
+        form.Render(p => p.Add(x => x.Id, null));
+        form.WaitForAssertion(() => Assert.Null(form.Find("#name").GetAttribute("value")));
+
         var stale = context.Render<EventForm>(p => p.Add(x => x.Id, ev.Id));
         stale.WaitForAssertion(() => stale.Find("#name"));
         await Store.UpdateEventAsync(ev.Id, Request("Changed elsewhere", 2015, 2));

@@ -71,6 +71,8 @@ public sealed class EventDetailTests : IAsyncLifetime
 
         Assert.Empty(await store.GetEventsAsync());
         Assert.Equal("http://localhost/", context.Services.GetRequiredService<NavigationManager>().Uri);
+        // The focus moved into the dialog when it opened, and not again while it was busy.
+        Assert.Single(context.JSInterop.Invocations, i => i.Identifier.EndsWith(".focus"));
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public class ConfirmDialog : ComponentBase
 {
     private ElementReference cancelButton;
     private bool focusPending;
+    private bool wasOpen;
 
     /// <inheritdoc />
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -129,8 +130,10 @@ public class ConfirmDialog : ComponentBase
     /// <inheritdoc />
     protected override void OnParametersSet()
     {
-        // While open, focus follows into the dialog once it has rendered.
-        focusPending = IsOpen;
+        // On opening, focus follows into the dialog once it has rendered; an
+        // update while open leaves it where the user put it.
+        focusPending = IsOpen && (focusPending || !wasOpen);
+        wasOpen = IsOpen;
     }
 
     /// <inheritdoc />

@@ -209,6 +209,7 @@ public sealed class ErrorReporter(
                         queue.RemoveAt(index);
                 }
             }
+            response.Dispose();
             return true;
         }
 

@@ -345,8 +345,23 @@ public partial class EventForm : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
+        loadFailed = false;
         if (Id is not { } id)
         {
+            if (version is not null)
+            {
+                // Reused after an edit: a new event starts from an empty form.
+                iconKey = "party";
+                name = description = null;
+                moment = null;
+                timeZoneId = null;
+                preferredOffset = null;
+                version = null;
+                check = null;
+                errors = new Dictionary<string, string[]>();
+                message = null;
+            }
+
             await Preferences.LoadAsync();
             timeZoneId ??= Preferences.TimeZone.Id;
             return;

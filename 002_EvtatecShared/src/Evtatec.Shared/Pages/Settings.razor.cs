@@ -315,6 +315,7 @@ public class Settings : ComponentBase
         errors = new Dictionary<string, string[]>();
 
         var zone = automaticZone ? AppPreferences.DeviceTimeZone.Id : zoneId ?? string.Empty;
+        saving = true;
         try
         {
             profile = await Profiles.UpdateProfileAsync(new ProfileRequest(zone, language, theme, showEventName));
@@ -330,6 +331,10 @@ public class Settings : ComponentBase
             errors = ex.Errors;
             saveMessage = L["Settings_SaveFailed"];
             return;
+        }
+        finally
+        {
+            saving = false;
         }
 
         await Errors.SetEnabledAsync(sendErrorReports);

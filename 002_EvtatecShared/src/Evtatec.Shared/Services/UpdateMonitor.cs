@@ -114,7 +114,7 @@ public sealed class UpdateMonitor : IDisposable
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
         {
             // Disposed: no more checks.
         }
