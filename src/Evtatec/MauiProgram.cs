@@ -45,7 +45,7 @@ public static class MauiProgram
 
         // The display culture is chosen when the app starts, so apply the saved choice before
         // the Blazor web view resolves its dictionary.
-        AppPreferences.ApplyCulture(Microsoft.Maui.Storage.Preferences.Default.Get<string?>("evtatec.language", null));
+        AppPreferences.ApplyCulture(Microsoft.Maui.Storage.Preferences.Default.Get<string?>(AppPreferences.LanguageKey, null));
 
         // Everything is local on this build.
         builder.Services.AddSingleton(AppMode.Device);

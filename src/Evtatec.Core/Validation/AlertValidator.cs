@@ -32,12 +32,12 @@ public static class AlertValidator
             case AlertKind.Milestone:
             case AlertKind.Countdown:
                 if (alert.Unit is null || !Enum.IsDefined(alert.Unit.Value))
-                    errors.Add(new ValidationError(nameof(AlertDefinition.Unit), "required"));
+                    errors.Add(new ValidationError(nameof(AlertDefinition.Unit), ValidationCodes.Required));
 
                 if (alert.Value is null)
-                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), "required"));
+                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), ValidationCodes.Required));
                 else if (alert.Value < 1 || (alert.Unit is not null && alert.Value > MaxMilestoneValue(alert.Unit.Value)))
-                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), "out_of_range"));
+                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), ValidationCodes.OutOfRange));
 
                 if (errors.Count == 0)
                     ValidateTarget(alert, eventStart, now, errors);
@@ -45,16 +45,16 @@ public static class AlertValidator
 
             case AlertKind.EventStart:
                 if (eventStart.ToInstant() <= now)
-                    errors.Add(new ValidationError(nameof(AlertDefinition.Kind), "in_past"));
+                    errors.Add(new ValidationError(nameof(AlertDefinition.Kind), ValidationCodes.InPast));
                 break;
 
             case AlertKind.Anniversary:
                 if (alert.Value is not null || alert.Unit is not null)
-                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), "not_applicable"));
+                    errors.Add(new ValidationError(nameof(AlertDefinition.Value), ValidationCodes.NotApplicable));
                 break;
 
             default:
-                errors.Add(new ValidationError(nameof(AlertDefinition.Kind), "out_of_range"));
+                errors.Add(new ValidationError(nameof(AlertDefinition.Kind), ValidationCodes.OutOfRange));
                 break;
         }
 
@@ -64,13 +64,13 @@ public static class AlertValidator
     private static void ValidateTarget(AlertDefinition alert, ZonedDateTime eventStart, Instant now, List<ValidationError> errors)
     {
         var target = AlertSchedule.TargetOf(alert, eventStart)!.Value;
-        if (target.InUtc().Year > 2200)
+        if (target.InUtc().Year > EventRules.MaxYear)
         {
-            errors.Add(new ValidationError(nameof(AlertDefinition.Value), "out_of_range"));
+            errors.Add(new ValidationError(nameof(AlertDefinition.Value), ValidationCodes.OutOfRange));
             return;
         }
 
         if (target <= now)
-            errors.Add(new ValidationError(nameof(AlertDefinition.Value), "in_past"));
+            errors.Add(new ValidationError(nameof(AlertDefinition.Value), ValidationCodes.InPast));
     }
 }

@@ -4,7 +4,7 @@ using NodaTime;
 namespace Evtatec.Core.Validation;
 
 /// <summary>
-/// Machine-readable reason codes that accompany a <see cref="FieldError"/>.
+/// Machine-readable reason codes that accompany a <see cref="ValidationError"/>.
 /// </summary>
 public static class ValidationCodes
 {

@@ -18,30 +18,30 @@ public static class EventValidator
 
         var name = input.Name?.Trim();
         if (string.IsNullOrEmpty(name))
-            errors.Add(new ValidationError("Name", "required"));
-        else if (name.Length > 100)
-            errors.Add(new ValidationError("Name", "too_long"));
+            errors.Add(new ValidationError("Name", ValidationCodes.Required));
+        else if (name.Length > EventRules.NameMaxLength)
+            errors.Add(new ValidationError("Name", ValidationCodes.TooLong));
 
-        if (input.Description?.Trim().Length > 500)
-            errors.Add(new ValidationError("Description", "too_long"));
+        if (input.Description?.Trim().Length > EventRules.DescriptionMaxLength)
+            errors.Add(new ValidationError("Description", ValidationCodes.TooLong));
 
         if (!IconCatalog.IsValid(input.IconKey))
-            errors.Add(new ValidationError("IconKey", "invalid_icon"));
+            errors.Add(new ValidationError("IconKey", ValidationCodes.InvalidIcon));
 
-        if (input.LocalDateTime.Year is < 1900 or > 2200)
-            errors.Add(new ValidationError("LocalDateTime", "out_of_range"));
+        if (input.LocalDateTime.Year is < EventRules.MinYear or > EventRules.MaxYear)
+            errors.Add(new ValidationError("LocalDateTime", ValidationCodes.OutOfRange));
 
         var zone = string.IsNullOrWhiteSpace(input.TimeZoneId) ? null : zones.GetZoneOrNull(input.TimeZoneId!);
         if (zone is null)
         {
-            errors.Add(new ValidationError("TimeZoneId", "unknown_time_zone"));
+            errors.Add(new ValidationError("TimeZoneId", ValidationCodes.UnknownTimeZone));
         }
         else if (errors.Count == 0)
         {
             if (EventTime.TryResolve(input.LocalDateTime, zone, input.PreferredOffset, out var moment))
                 resolved = moment;
             else
-                errors.Add(new ValidationError("LocalDateTime", "skipped_local_time")); // doesn't exist in that zone
+                errors.Add(new ValidationError("LocalDateTime", ValidationCodes.SkippedLocalTime)); // doesn't exist in that zone
         }
 
         return errors;

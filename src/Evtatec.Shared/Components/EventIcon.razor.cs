@@ -11,7 +11,7 @@ namespace Evtatec.Shared.Components;
 public class EventIcon : ComponentBase
 {
     [Parameter, EditorRequired]
-    public string IconKey { get; set; } = "party";
+    public string IconKey { get; set; } = IconCatalog.Default;
 
     [Parameter]
     public string Size { get; set; } = "md";
@@ -37,7 +37,7 @@ public class EventIcon : ComponentBase
         builder.AddAttribute(2, "aria-hidden", "true");
 
         builder.OpenComponent<Icon>(3);
-        builder.AddComponentParameter(4, "Name", IconCatalog.IsValid(IconKey) ? IconKey : "party");
+        builder.AddComponentParameter(4, "Name", IconCatalog.IsValid(IconKey) ? IconKey : IconCatalog.Default);
         builder.AddComponentParameter(5, "Size", IconSize);
         builder.CloseComponent();
 

@@ -10,7 +10,7 @@ public class IconPicker : ComponentBase
 {
     [Inject] private IStringLocalizer<AppStrings> L { get; set; } = default!;
     ///<summary>The currently selected icon key; defaults to the party icon.</summary>
-    [Parameter] public string Value { get; set; } = "party";
+    [Parameter] public string Value { get; set; } = IconCatalog.Default;
     ///<summary>Fires with the chosen icon key.</summary>
     [Parameter] public EventCallback<string> ValueChanged { get; set; }
     ///<summary>The <c>id</c> of the element that labels this picker; it is set as the group's <c>aria-labelledby</c>. Required so the relationship is never silently broken.</summary>

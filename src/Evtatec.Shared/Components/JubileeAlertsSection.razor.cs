@@ -4,6 +4,7 @@ using Evtatec.Core.Contracts;
 using Evtatec.Core.Events;
 using Evtatec.Core.Jubilees;
 using Evtatec.Core.Time;
+using Evtatec.Core.Validation;
 using Evtatec.Shared.Localization;
 using Evtatec.Shared.Services;
 using Microsoft.AspNetCore.Components;
@@ -505,7 +506,7 @@ public class JubileeAlertsSection : ComponentBase
     {
         if (customValue is not { } value)
         {
-            errors = new Dictionary<string, string[]> { ["Value"] = new[] { "required" } };
+            errors = new Dictionary<string, string[]> { ["Value"] = new[] { ValidationCodes.Required } };
             return;
         }
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Localization;
 using Evtatec.Core.Contracts;
+using Evtatec.Core.Events;
 using Evtatec.Core.Time;
 using Evtatec.Core.Validation;
 using Evtatec.Shared.Localization;
@@ -30,7 +31,7 @@ public partial class EventForm : ComponentBase
     private bool IsEdit => Id is not null;
 
     // Form fields
-    private string iconKey = "party";
+    private string iconKey = IconCatalog.Default;
     private string? name;
     private string? description;
     private DateTime? moment; // local wall-clock from datetime-local
@@ -150,7 +151,7 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(59, "input");
         builder.AddAttribute(60, "id", "name");
         builder.AddAttribute(61, "class", "input");
-        builder.AddAttribute(62, "maxlength", (object)100);
+        builder.AddAttribute(62, "maxlength", EventRules.NameMaxLength);
         builder.AddAttribute(63, "placeholder", (string)L["Form_NamePlaceholder"]);
         builder.AddAttribute(64, "aria-invalid", Invalid("Name"));
         builder.AddAttribute(65, "aria-describedby", "Name-error");
@@ -180,7 +181,7 @@ public partial class EventForm : ComponentBase
         builder.AddAttribute(81, "id", "description");
         builder.AddAttribute(82, "class", "input");
         builder.AddAttribute(83, "rows", "3");
-        builder.AddAttribute(84, "maxlength", (object)500);
+        builder.AddAttribute(84, "maxlength", EventRules.DescriptionMaxLength);
         builder.AddAttribute(85, "placeholder", (string)L["Form_DescriptionPlaceholder"]);
         builder.AddAttribute(86, "aria-invalid", Invalid("Description"));
         builder.AddAttribute(87, "aria-describedby", "Description-error");
@@ -351,7 +352,7 @@ public partial class EventForm : ComponentBase
             if (version is not null)
             {
                 // Reused after an edit: a new event starts from an empty form.
-                iconKey = "party";
+                iconKey = IconCatalog.Default;
                 name = description = null;
                 moment = null;
                 timeZoneId = null;
@@ -417,7 +418,7 @@ public partial class EventForm : ComponentBase
         message = null;
         if (moment is null)
         {
-            errors = new Dictionary<string, string[]> { ["LocalDateTime"] = ["required"] };
+            errors = new Dictionary<string, string[]> { ["LocalDateTime"] = [ValidationCodes.Required] };
             return;
         }
 

@@ -26,7 +26,7 @@ public class Home : ComponentBase
     bool failed;
 
     /// The bar only earns its place once the wall has something to search.
-    bool ShowSearch => entries?.Count >= 8;
+    bool ShowSearch => entries?.Count >= EventList.SearchFrom;
 
     bool Searching => ShowSearch && !string.IsNullOrWhiteSpace(query);
 
@@ -310,7 +310,7 @@ public class Home : ComponentBase
 
     async Task SortChangedAsync(ChangeEventArgs e)
     {
-        await Preferences.SaveListAsync(Preferences.CompactList, e.Value?.ToString() ?? "next");
+        await Preferences.SaveListAsync(Preferences.CompactList, e.Value?.ToString() ?? EventList.SortNext);
         Arrange();
     }
 

@@ -18,7 +18,7 @@ public static class EventList
     /// <summary>In the order the entries come in.</summary>
     public const string SortCreated = "created";
 
-    /// <summary>Searching from this many characters on.</summary>
+    /// <summary>The list offers a search from this many events on.</summary>
     public const int SearchFrom = 8;
 
     /// <summary>The sort modes, in the order the picker offers them.</summary>

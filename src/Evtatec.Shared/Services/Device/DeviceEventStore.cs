@@ -139,7 +139,7 @@ public sealed class DeviceEventStore : IEventStore
         WriteAsync((d, now) =>
         {
             var moment = Validate(request);
-            if (d.Events.Count >= 500)
+            if (d.Events.Count >= EventRules.MaxEventsPerUser)
             {
                 throw Conflict("limit_reached");
             }
@@ -187,7 +187,7 @@ public sealed class DeviceEventStore : IEventStore
                 throw Invalid(errors);
             }
 
-            if (stored.Alerts.Count >= 20)
+            if (stored.Alerts.Count >= EventRules.MaxAlertsPerEvent)
             {
                 throw Conflict("limit_reached");
             }
@@ -223,7 +223,7 @@ public sealed class DeviceEventStore : IEventStore
     {
         if (request.Events is null)
         {
-            throw Invalid(new[] { new ValidationError("Events", "required") });
+            throw Invalid(new[] { new ValidationError("Events", ValidationCodes.Required) });
         }
 
         return WriteAsync((d, now) =>
@@ -236,7 +236,7 @@ public sealed class DeviceEventStore : IEventStore
             {
                 // Each imported event gets its own tick so the import order survives sorting by creation time.
                 var createdAt = now + Duration.FromTicks(index);
-                if (events.Count >= 500 ||
+                if (events.Count >= EventRules.MaxEventsPerUser ||
                     ImportValidator.Check(incoming, zones, createdAt) is not { } valid ||
                     events.Any(e => e.Id == valid.Id))
                 {

@@ -32,7 +32,7 @@ public sealed class DeviceNotificationSettings
     // Use the stored interface language, falling back to the system culture or English.
     public async Task<NotificationOptions> GetOptionsAsync()
     {
-        var stored = await storage.GetAsync("evtatec.language");
+        var stored = await storage.GetAsync(AppPreferences.LanguageKey);
         var language = stored is "de" or "en"
             ? stored
             : AppPreferences.SystemCulture.TwoLetterISOLanguageName == "de" ? "de" : "en";
