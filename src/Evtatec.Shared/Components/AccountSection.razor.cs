@@ -193,9 +193,8 @@ public class AccountSection : ComponentBase
 
         try
         {
-            var files = Files;
             var json = await Api.ExportAccountAsync(CancellationToken.None);
-            await files.SaveAsync("evtatec-export.json", "application/json", json);
+            await Files.SaveAsync("evtatec-export.json", "application/json", json);
         }
         catch (Exception exception) when (exception is ApiException or HttpRequestException)
         {

@@ -36,11 +36,11 @@ public partial class EventForm : ComponentBase
     private string? description;
     private DateTime? moment; // local wall-clock from datetime-local
     private string? timeZoneId;
-    private NodaTime.Offset? preferredOffset;
+    private Offset? preferredOffset;
 
     private IReadOnlyDictionary<string, string[]> errors = new Dictionary<string, string[]>();
     private ulong? version;
-    private Evtatec.Core.Time.LocalTimeCheck? check;
+    private LocalTimeCheck? check;
     private string? message;
     private bool saving;
     private bool loadFailed;
@@ -50,7 +50,7 @@ public partial class EventForm : ComponentBase
         builder.OpenComponent<PageTitle>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
         {
-            title.AddContent(2, (string)(IsEdit ? L["Form_EditTitle"] : L["Form_NewTitle"]));
+            title.AddContent(2, (IsEdit ? L["Form_EditTitle"] : L["Form_NewTitle"]).Value);
             title.AddMarkupContent(3, " · Evtatec");
         }));
         builder.CloseComponent();
@@ -68,7 +68,7 @@ public partial class EventForm : ComponentBase
         builder.AddComponentParameter(13, "Name", "arrow-left");
         builder.AddComponentParameter(14, "Size", 18);
         builder.CloseComponent();
-        builder.AddContent(15, (string)(IsEdit ? L["Detail_Back"] : L["Form_BackToEvents"]));
+        builder.AddContent(15, (IsEdit ? L["Detail_Back"] : L["Form_BackToEvents"]).Value);
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(16, "\r\n\r\n    ");
@@ -78,12 +78,12 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(19, "div");
         builder.OpenElement(20, "h1");
         builder.AddAttribute(21, "class", "page-title");
-        builder.AddContent(22, (string)(IsEdit ? L["Form_EditTitle"] : L["Form_NewTitle"]));
+        builder.AddContent(22, (IsEdit ? L["Form_EditTitle"] : L["Form_NewTitle"]).Value);
         builder.CloseElement();
         builder.AddMarkupContent(23, "\r\n            ");
         builder.OpenElement(24, "p");
         builder.AddAttribute(25, "class", "page-subtitle");
-        builder.AddContent(26, (string)L["Form_Subtitle"]);
+        builder.AddContent(26, L["Form_Subtitle"].Value);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
@@ -92,7 +92,7 @@ public partial class EventForm : ComponentBase
         {
             builder.OpenComponent<StateViews>(27);
             builder.AddComponentParameter(28, "Kind", "error");
-            builder.AddComponentParameter(29, "Message", (string)L["Event_NotFound"]);
+            builder.AddComponentParameter(29, "Message", L["Event_NotFound"].Value);
             builder.CloseComponent();
         }
         else if (IsEdit && version is null)
@@ -122,7 +122,7 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(38, "span");
         builder.AddAttribute(39, "id", "icon-label");
         builder.AddAttribute(40, "class", "field-label");
-        builder.AddContent(41, (string)L["Form_Icon"]);
+        builder.AddContent(41, L["Form_Icon"].Value);
         builder.CloseElement();
         builder.AddMarkupContent(42, "\r\n                ");
         builder.OpenComponent<IconPicker>(43);
@@ -145,19 +145,19 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(54, "label");
         builder.AddAttribute(55, "class", "field-label");
         builder.AddAttribute(56, "for", "name");
-        builder.AddContent(57, (string)L["Form_Name"]);
+        builder.AddContent(57, L["Form_Name"].Value);
         builder.CloseElement();
         builder.AddMarkupContent(58, "\r\n                ");
         builder.OpenElement(59, "input");
         builder.AddAttribute(60, "id", "name");
         builder.AddAttribute(61, "class", "input");
         builder.AddAttribute(62, "maxlength", EventRules.NameMaxLength);
-        builder.AddAttribute(63, "placeholder", (string)L["Form_NamePlaceholder"]);
+        builder.AddAttribute(63, "placeholder", L["Form_NamePlaceholder"].Value);
         builder.AddAttribute(64, "aria-invalid", Invalid("Name"));
         builder.AddAttribute(65, "aria-describedby", "Name-error");
-        builder.AddAttribute(66, "value", BindConverter.FormatValue(name, (CultureInfo?)null));
+        builder.AddAttribute(66, "value", BindConverter.FormatValue(name));
         builder.AddAttribute(67, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => { name = value; }, name, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => { name = value; }, name));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(68, "\r\n                ");
@@ -174,7 +174,7 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(75, "label");
         builder.AddAttribute(76, "class", "field-label");
         builder.AddAttribute(77, "for", "description");
-        builder.AddContent(78, (string)L["Form_Description"]);
+        builder.AddContent(78, L["Form_Description"].Value);
         builder.CloseElement();
         builder.AddMarkupContent(79, "\r\n                ");
         builder.OpenElement(80, "textarea");
@@ -182,12 +182,12 @@ public partial class EventForm : ComponentBase
         builder.AddAttribute(82, "class", "input");
         builder.AddAttribute(83, "rows", "3");
         builder.AddAttribute(84, "maxlength", EventRules.DescriptionMaxLength);
-        builder.AddAttribute(85, "placeholder", (string)L["Form_DescriptionPlaceholder"]);
+        builder.AddAttribute(85, "placeholder", L["Form_DescriptionPlaceholder"].Value);
         builder.AddAttribute(86, "aria-invalid", Invalid("Description"));
         builder.AddAttribute(87, "aria-describedby", "Description-error");
-        builder.AddAttribute(88, "value", BindConverter.FormatValue(description, (CultureInfo?)null));
+        builder.AddAttribute(88, "value", BindConverter.FormatValue(description));
         builder.AddAttribute(89, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => { description = value; }, description, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => { description = value; }, description));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(90, "\r\n                ");
@@ -205,7 +205,7 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(97, "label");
         builder.AddAttribute(98, "class", "field-label");
         builder.AddAttribute(99, "for", "moment");
-        builder.AddContent(100, (string)L["Form_DateTime"]);
+        builder.AddContent(100, L["Form_DateTime"].Value);
         builder.CloseElement();
         builder.AddMarkupContent(101, "\r\n                ");
         builder.OpenElement(102, "input");
@@ -244,14 +244,14 @@ public partial class EventForm : ComponentBase
             builder.AddMarkupContent(122, "\r\n                        ");
             builder.OpenElement(123, "div");
             builder.OpenElement(124, "p");
-            builder.AddContent(125, (string)L["Form_Skipped", Display.Time(LocalTimeOf(moment)), timeZoneId ?? string.Empty]);
+            builder.AddContent(125, L["Form_Skipped", Display.Time(LocalTimeOf(moment)), timeZoneId ?? string.Empty].Value);
             builder.CloseElement();
             builder.AddMarkupContent(126, "\r\n                            ");
             builder.OpenElement(127, "button");
             builder.AddAttribute(128, "type", "button");
             builder.AddAttribute(129, "class", "btn btn-secondary btn-small");
             builder.AddAttribute(130, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => UseSuggested(suggested)));
-            builder.AddContent(131, (string)L["Form_UseSuggested", Display.Time(suggested.TimeOfDay)]);
+            builder.AddContent(131, L["Form_UseSuggested", Display.Time(suggested.TimeOfDay)].Value);
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -264,7 +264,7 @@ public partial class EventForm : ComponentBase
             builder.OpenElement(132, "fieldset");
             builder.AddAttribute(133, "class", "notice notice--info");
             builder.OpenElement(134, "legend");
-            builder.AddContent(135, (string)L["Form_Ambiguous", Display.Time(LocalTimeOf(moment)), timeZoneId ?? string.Empty]);
+            builder.AddContent(135, L["Form_Ambiguous", Display.Time(LocalTimeOf(moment)), timeZoneId ?? string.Empty].Value);
             builder.CloseElement();
             builder.AddMarkupContent(136, "\r\n                        ");
 
@@ -280,7 +280,7 @@ public partial class EventForm : ComponentBase
             }));
             builder.CloseElement();
             builder.AddMarkupContent(144, "\r\n                            ");
-            builder.AddContent(145, (string)L["Form_AmbiguousFirst", Display.UtcOffset(earlierOffset)]);
+            builder.AddContent(145, L["Form_AmbiguousFirst", Display.UtcOffset(earlierOffset)].Value);
             builder.CloseElement();
             builder.AddMarkupContent(146, "\r\n                        ");
 
@@ -296,7 +296,7 @@ public partial class EventForm : ComponentBase
             }));
             builder.CloseElement();
             builder.AddMarkupContent(154, "\r\n                            ");
-            builder.AddContent(155, (string)L["Form_AmbiguousSecond", Display.UtcOffset(laterOffset)]);
+            builder.AddContent(155, L["Form_AmbiguousSecond", Display.UtcOffset(laterOffset)].Value);
             builder.CloseElement();
             builder.CloseElement();
         }
@@ -310,7 +310,7 @@ public partial class EventForm : ComponentBase
         builder.OpenElement(159, "label");
         builder.AddAttribute(160, "class", "field-label");
         builder.AddAttribute(161, "for", "timezone");
-        builder.AddContent(162, (string)L["Form_TimeZone"]);
+        builder.AddContent(162, L["Form_TimeZone"].Value);
         builder.CloseElement();
         builder.AddMarkupContent(163, "\r\n                ");
         builder.OpenComponent<TimeZonePicker>(164);
@@ -338,7 +338,7 @@ public partial class EventForm : ComponentBase
         builder.AddAttribute(177, "type", "submit");
         builder.AddAttribute(178, "class", "btn btn-primary btn-wide");
         builder.AddAttribute(179, "disabled", saving);
-        builder.AddContent(180, (string)(IsEdit ? L["Form_Save"] : L["Form_Create"]));
+        builder.AddContent(180, (IsEdit ? L["Form_Save"] : L["Form_Create"]).Value);
         builder.CloseElement();
 
         builder.CloseElement();

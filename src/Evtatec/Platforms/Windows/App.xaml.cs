@@ -51,11 +51,11 @@ public partial class App : MauiWinUIApplication
     private void OnRedirected(object? sender, AppActivationArguments args)
     {
         string? path = args.Data is ILaunchActivatedEventArgs launch ? WindowsNotificationPlatform.PathFromArguments(launch.Arguments) : null;
-        _ = (this.dispatcher == null || this.dispatcher.TryEnqueue(() =>
+        this.dispatcher?.TryEnqueue(() =>
         {
             BringToFront();
             Open(path);
-        }));
+        });
     }
 
     private static void BringToFront()
