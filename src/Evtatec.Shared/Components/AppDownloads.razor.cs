@@ -34,7 +34,7 @@ public class AppDownloads : ComponentBase, IDisposable
     private UpdateMonitor Updates { get; set; } = null!;
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (!OperatingSystem.IsBrowser())
             return;
@@ -42,65 +42,65 @@ public class AppDownloads : ComponentBase, IDisposable
         if (Updates.Versions is not { } versions || versions.Android is null && versions.Windows is null)
             return;
 
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "class", Plain ? "downloads downloads--plain" : "downloads card");
-        __builder.AddAttribute(2, "aria-labelledby", Id + "-title");
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "class", Plain ? "downloads downloads--plain" : "downloads card");
+        builder.AddAttribute(2, "aria-labelledby", Id + "-title");
 
-        __builder.OpenElement(3, "h2");
-        __builder.AddAttribute(4, "id", Id + "-title");
-        __builder.AddAttribute(5, "class", "downloads__title");
-        __builder.AddContent(6, L["Downloads_Title"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(7, "\n");
+        builder.OpenElement(3, "h2");
+        builder.AddAttribute(4, "id", Id + "-title");
+        builder.AddAttribute(5, "class", "downloads__title");
+        builder.AddContent(6, L["Downloads_Title"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(7, "\n");
 
-        __builder.OpenElement(8, "p");
-        __builder.AddAttribute(9, "class", "downloads__text");
-        __builder.AddContent(10, L["Downloads_Text"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(11, "\n");
+        builder.OpenElement(8, "p");
+        builder.AddAttribute(9, "class", "downloads__text");
+        builder.AddContent(10, L["Downloads_Text"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(11, "\n");
 
-        __builder.OpenElement(12, "div");
-        __builder.AddAttribute(13, "class", "downloads__list");
+        builder.OpenElement(12, "div");
+        builder.AddAttribute(13, "class", "downloads__list");
 
         if (versions.Android is { } android)
-            __builder.AddContent(14, Link(android, "Downloads_Android", "Downloads_AndroidHint"));
+            builder.AddContent(14, Link(android, "Downloads_Android", "Downloads_AndroidHint"));
 
         if (versions.Windows is { } windows)
-            __builder.AddContent(15, Link(windows, "Downloads_Windows", "Downloads_WindowsHint"));
+            builder.AddContent(15, Link(windows, "Downloads_Windows", "Downloads_WindowsHint"));
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
-    private RenderFragment Link(AppRelease release, string label, string hint) => __builder2 =>
+    private RenderFragment Link(AppRelease release, string label, string hint) => builder =>
     {
-        __builder2.OpenElement(16, "div");
-        __builder2.AddAttribute(17, "class", "download");
+        builder.OpenElement(16, "div");
+        builder.AddAttribute(17, "class", "download");
 
-        __builder2.OpenElement(18, "a");
-        __builder2.AddAttribute(19, "class", "btn btn-secondary download__button");
-        __builder2.AddAttribute(20, "href", release.DownloadUrl);
-        __builder2.AddAttribute(21, "download");
-        __builder2.OpenComponent<Icon>(22);
-        __builder2.AddComponentParameter(23, "Name", "download");
-        __builder2.AddComponentParameter(24, "Size", 18);
-        __builder2.CloseComponent();
-        __builder2.AddContent(25, L[label]);
-        __builder2.CloseElement();
-        __builder2.AddMarkupContent(26, "\n");
+        builder.OpenElement(18, "a");
+        builder.AddAttribute(19, "class", "btn btn-secondary download__button");
+        builder.AddAttribute(20, "href", release.DownloadUrl);
+        builder.AddAttribute(21, "download");
+        builder.OpenComponent<Icon>(22);
+        builder.AddComponentParameter(23, "Name", "download");
+        builder.AddComponentParameter(24, "Size", 18);
+        builder.CloseComponent();
+        builder.AddContent(25, L[label]);
+        builder.CloseElement();
+        builder.AddMarkupContent(26, "\n");
 
-        __builder2.OpenElement(27, "span");
-        __builder2.AddAttribute(28, "class", "download__meta");
-        __builder2.AddContent(29, L["Downloads_Meta", release.Version, release.Build, Megabytes(release.Size)]);
-        __builder2.CloseElement();
-        __builder2.AddMarkupContent(30, "\n");
+        builder.OpenElement(27, "span");
+        builder.AddAttribute(28, "class", "download__meta");
+        builder.AddContent(29, L["Downloads_Meta", release.Version, release.Build, Megabytes(release.Size)]);
+        builder.CloseElement();
+        builder.AddMarkupContent(30, "\n");
 
-        __builder2.OpenElement(31, "span");
-        __builder2.AddAttribute(32, "class", "download__hint");
-        __builder2.AddContent(33, L[hint]);
-        __builder2.CloseElement();
+        builder.OpenElement(31, "span");
+        builder.AddAttribute(32, "class", "download__hint");
+        builder.AddContent(33, L[hint]);
+        builder.CloseElement();
 
-        __builder2.CloseElement();
+        builder.CloseElement();
     };
 
     /// <summary>The size, rounded to whole megabytes and at least one; a dash when unknown.</summary>

@@ -1,5 +1,6 @@
 using Evtatec.Shared.Localization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 
 namespace Evtatec.Shared.Components;
@@ -21,14 +22,14 @@ public class AppFooter : ComponentBase
     private IStringLocalizer<AppStrings> L { get; set; } = null!;
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "footer");
-        __builder.AddAttribute(1, "class", "app-footer");
-        __builder.AddMarkupContent(2, Logo + "\n");
-        __builder.OpenElement(3, "span");
-        __builder.AddContent(4, L["Footer_Text"]);
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(0, "footer");
+        builder.AddAttribute(1, "class", "app-footer");
+        builder.AddMarkupContent(2, Logo + "\n");
+        builder.OpenElement(3, "span");
+        builder.AddContent(4, L["Footer_Text"]);
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

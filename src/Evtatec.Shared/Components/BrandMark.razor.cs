@@ -21,12 +21,12 @@ public class BrandMark : ComponentBase
     public string Size { get; set; } = "md";
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "span");
-        __builder.AddAttribute(1, "class", "brand-mark brand-mark--" + Size + " " + (Inverse ? "brand-mark--inverse" : null));
-        __builder.AddAttribute(2, "aria-hidden", "true");
-        __builder.AddMarkupContent(3, """<svg viewBox="0 0 24 24" focusable="false"><path d="M12 3.5c.55 4.6 3.4 7.45 8 8v1c-4.6.55-7.45 3.4-8 8h-1c-.55-4.6-3.4-7.45-8-8v-1c4.6-.55 7.45-3.4 8-8z" transform="translate(.5 0)" fill="currentColor"></path></svg>""");
-        __builder.CloseElement();
+        builder.OpenElement(0, "span");
+        builder.AddAttribute(1, "class", "brand-mark brand-mark--" + Size + " " + (Inverse ? "brand-mark--inverse" : null));
+        builder.AddAttribute(2, "aria-hidden", "true");
+        builder.AddMarkupContent(3, """<svg viewBox="0 0 24 24" focusable="false"><path d="M12 3.5c.55 4.6 3.4 7.45 8 8v1c-4.6.55-7.45 3.4-8 8h-1c-.55-4.6-3.4-7.45-8-8v-1c4.6-.55 7.45-3.4 8-8z" transform="translate(.5 0)" fill="currentColor"></path></svg>""");
+        builder.CloseElement();
     }
 }

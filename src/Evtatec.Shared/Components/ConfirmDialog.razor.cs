@@ -26,65 +26,65 @@ public class ConfirmDialog : ComponentBase
     private bool wasOpen;
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (!IsOpen)
             return;
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "dialog-backdrop");
-        __builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "dialog-backdrop");
+        builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
 
-        __builder.OpenElement(3, "div");
-        __builder.AddAttribute(4, "class", "dialog");
-        __builder.AddAttribute(5, "role", "alertdialog");
-        __builder.AddAttribute(6, "aria-modal", "true");
-        __builder.AddAttribute(7, "aria-labelledby", "dialog-title");
-        __builder.AddAttribute(8, "aria-describedby", "dialog-text");
-        __builder.AddEventStopPropagationAttribute(9, "onclick", true);
-        __builder.AddAttribute(10, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "dialog");
+        builder.AddAttribute(5, "role", "alertdialog");
+        builder.AddAttribute(6, "aria-modal", "true");
+        builder.AddAttribute(7, "aria-labelledby", "dialog-title");
+        builder.AddAttribute(8, "aria-describedby", "dialog-text");
+        builder.AddEventStopPropagationAttribute(9, "onclick", true);
+        builder.AddAttribute(10, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
 
-        __builder.OpenElement(11, "h2");
-        __builder.AddAttribute(12, "id", "dialog-title");
-        __builder.AddAttribute(13, "class", "dialog__title");
-        __builder.AddContent(14, Title);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(15, "\n");
+        builder.OpenElement(11, "h2");
+        builder.AddAttribute(12, "id", "dialog-title");
+        builder.AddAttribute(13, "class", "dialog__title");
+        builder.AddContent(14, Title);
+        builder.CloseElement();
+        builder.AddMarkupContent(15, "\n");
 
-        __builder.OpenElement(16, "p");
-        __builder.AddAttribute(17, "id", "dialog-text");
-        __builder.AddAttribute(18, "class", "dialog__text");
-        __builder.AddContent(19, Text);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(20, "\n");
+        builder.OpenElement(16, "p");
+        builder.AddAttribute(17, "id", "dialog-text");
+        builder.AddAttribute(18, "class", "dialog__text");
+        builder.AddContent(19, Text);
+        builder.CloseElement();
+        builder.AddMarkupContent(20, "\n");
 
-        __builder.AddContent(21, ChildContent);
-        __builder.AddMarkupContent(22, "\n");
+        builder.AddContent(21, ChildContent);
+        builder.AddMarkupContent(22, "\n");
 
-        __builder.OpenElement(23, "div");
-        __builder.AddAttribute(24, "class", "dialog__actions");
+        builder.OpenElement(23, "div");
+        builder.AddAttribute(24, "class", "dialog__actions");
 
-        __builder.OpenElement(25, "button");
-        __builder.AddAttribute(26, "type", "button");
-        __builder.AddAttribute(27, "class", "btn btn-secondary");
-        __builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
-        __builder.AddAttribute(29, "disabled", Busy);
-        __builder.AddElementReferenceCapture(30, value => cancelButton = value);
-        __builder.AddContent(31, CancelLabel);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(32, "\n");
+        builder.OpenElement(25, "button");
+        builder.AddAttribute(26, "type", "button");
+        builder.AddAttribute(27, "class", "btn btn-secondary");
+        builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+        builder.AddAttribute(29, "disabled", Busy);
+        builder.AddElementReferenceCapture(30, value => cancelButton = value);
+        builder.AddContent(31, CancelLabel);
+        builder.CloseElement();
+        builder.AddMarkupContent(32, "\n");
 
-        __builder.OpenElement(33, "button");
-        __builder.AddAttribute(34, "type", "button");
-        __builder.AddAttribute(35, "class", "btn " + (Destructive ? "btn-danger" : "btn-primary"));
-        __builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Confirm));
-        __builder.AddAttribute(37, "disabled", Busy);
-        __builder.AddContent(38, ConfirmLabel);
-        __builder.CloseElement();
+        builder.OpenElement(33, "button");
+        builder.AddAttribute(34, "type", "button");
+        builder.AddAttribute(35, "class", "btn " + (Destructive ? "btn-danger" : "btn-primary"));
+        builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Confirm));
+        builder.AddAttribute(37, "disabled", Busy);
+        builder.AddContent(38, ConfirmLabel);
+        builder.CloseElement();
 
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>The question.</summary>
