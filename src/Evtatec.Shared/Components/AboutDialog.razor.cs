@@ -120,7 +120,7 @@ public class AboutDialog : ComponentBase, IDisposable
     {
         if (IsOpen && !wasOpen)
         {
-            // Opening is the natural moment to look for features: the view
+            // Opening is the natural moment to look for updates: the view
             // already on screen must not be replaced behind the dialog mid-
             // reading.
             focusPending = true;

@@ -12,11 +12,11 @@ namespace Evtatec.Shared.Components;
 /// </remarks>
 public class BrandMark : ComponentBase
 {
-    /// <summary>On a dark surface, in what it is painted.</summary>
+    /// <summary>Painted for a dark surface.</summary>
     [Parameter]
     public bool Inverse { get; set; }
 
-    /// <summary>The box it occupies: sm for the app bar, md for the round, lg for the clearing.</summary>
+    /// <summary>The box it occupies: sm for the app bar, md for the About dialog, lg for the welcome and empty screens.</summary>
     [Parameter]
     public string Size { get; set; } = "md";
 

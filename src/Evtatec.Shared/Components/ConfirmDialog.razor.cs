@@ -99,11 +99,11 @@ public class ConfirmDialog : ComponentBase
     [Parameter]
     public bool IsOpen { get; set; }
 
-    /// <summary>The confirming button — "Slet", "Use".</summary>
+    /// <summary>The confirming button — "Delete", "Install".</summary>
     [Parameter, EditorRequired]
     public string ConfirmLabel { get; set; } = string.Empty;
 
-    /// <summary>The cancelling button — "Annuller", "Lad vær".</summary>
+    /// <summary>The cancelling button — "Cancel".</summary>
     [Parameter, EditorRequired]
     public string CancelLabel { get; set; } = string.Empty;
 

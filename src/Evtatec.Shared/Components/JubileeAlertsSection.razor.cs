@@ -16,20 +16,20 @@ using NodaTime;
 namespace Evtatec.Shared.Components;
 
 /// <summary>
-/// L'onglet « Alerts » d'une fiche événement — la pleine gestion des rappels : les jubilés
-/// suggérés (cohérente d'un coup, ou la ronde lisible la plus proche), des raccourcis de durée
-/// et de direction, des valeurs perso, et la liste des rappels actifs, chacun retirable — plus
-/// le rappel de veille qui s'applique à tout ceci, la mise en place des notifications du
-/// navigateur ([PushSetup]) qui y mène, et les repères du compte à rebours.
+/// The alerts section of an event page, where its alerts are managed in full: the suggested
+/// jubilees (the next round numbers, and the nearest very round one), quick picks by duration and
+/// direction, custom values, and the list of active alerts, each removable; plus the day-before
+/// reminder that applies to all of them, the notification setup (<see cref="PushSetup"/>) that
+/// leads to them, and the countdown markers.
 /// </summary>
 /// <remarks>
-/// Les suggestions et les raccourcis se recalculent à chaque passage des paramètres ; un rappel
-/// déjà en place y est coché et désactivé. Même politique d'erreurs que les autres sections —
-/// rejeté → message sous le champ fautif, indisponible → l'onglet reste utilisable.
+/// The suggestions and quick picks are recalculated on every parameter pass; an alert already in
+/// place shows checked and disabled. Errors are handled as in the other sections: a rejected alert
+/// gets a message under the field at fault, an unavailable store leaves the section usable.
 /// </remarks>
 public class JubileeAlertsSection : ComponentBase
 {
-    /// <summary>L'événement affiché — ses rappels sont repris de ses données à chaque nouvel événement reçu.</summary>
+    /// <summary>The event shown; its alerts are taken from its data each time a new event arrives.</summary>
     [Parameter, EditorRequired] public EventResponse Event { get; set; } = default!;
 
     [Inject] private IStringLocalizer<AppStrings> L { get; set; } = default!;
@@ -419,15 +419,15 @@ public class JubileeAlertsSection : ComponentBase
         if (!ReferenceEquals(loaded, Event))
         {
             loaded = Event;
-            start = Display.Start(Event);                // la frappe figée
-            alerts = Event.Alerts.ToList();              // les rappels reviennent du serveur
+            start = Display.Start(Event);                // the fixed start
+            alerts = Event.Alerts.ToList();              // the alerts as the store returned them
         }
 
         Refresh();
     }
 
     /// <summary>
-    /// Recalcule les suggestions, les raccourcis et l'état passé/futur, d'après l'instant.
+    /// Recalculates the suggestions, the quick picks and whether the event is past or future, as of now.
     /// </summary>
     private void Refresh()
     {
@@ -441,12 +441,12 @@ public class JubileeAlertsSection : ComponentBase
             .Take(8).ToList();
 
         presets = QuickAddPresets.Upcoming(start, now);
-        countdownPresets = isFuture ? QuickAddPresets.UpcomingCountdown(start, now) : Array.Empty<JubileeSuggestion>();  // futur : les repères avant
+        countdownPresets = isFuture ? QuickAddPresets.UpcomingCountdown(start, now) : Array.Empty<JubileeSuggestion>();  // future: the markers before it
     }
 
     /// <summary>
-    /// Une pastille de raccourci — cochée si ce rappel est déjà en place, et pressable sinon
-    /// pour l'ajouter.
+    /// A quick-pick chip: checked when its alert is already in place, otherwise pressable to add
+    /// it.
     /// </summary>
     private RenderFragment Chip(string label, bool active, Func<Task> add) => builder =>
     {
@@ -466,7 +466,7 @@ public class JubileeAlertsSection : ComponentBase
         builder.CloseElement();
     };
 
-    /// <summary>La direction d'un jubilé suggéré — compte à rebours pour un repère du futur, durée écoulée sinon.</summary>
+    /// <summary>The direction of a suggested jubilee: a countdown for a marker before the event, elapsed time otherwise.</summary>
     private static AlertKind KindOf(JubileeSuggestion s) => s.IsCountdown ? AlertKind.Countdown : AlertKind.Milestone;
 
     private bool Exists(JubileeSuggestion s) => alerts.Any(
@@ -474,7 +474,7 @@ public class JubileeAlertsSection : ComponentBase
 
     private bool Has(AlertKind kind) => alerts.Any(a => a.Kind == kind);
 
-    /// <summary>Le libellé d'un rappel : « 113 jours après », « Dans 1 an », la date anniversaire, « Début de l'événement ».</summary>
+    /// <summary>An alert's label: "113 days", "1 year to go", "Every anniversary", "When it starts".</summary>
     private string Label(AlertResponse alert) => alert.Kind switch
     {
         AlertKind.Milestone => Display.Quantity(L, alert.Value.GetValueOrDefault(), alert.Unit ?? TimeUnit.Days),
@@ -483,7 +483,7 @@ public class JubileeAlertsSection : ComponentBase
         _ => L["Alerts_EventStart"]
     };
 
-    /// <summary>La prochaine notification de ce rappel (dans le fuseau de l'affichage), ou sa fin.</summary>
+    /// <summary>The alert's next notification (in the display time zone), or that it is done.</summary>
     private string Next(AlertResponse alert)
     {
         if (alert.NextFireAt is not { } fireAt)
@@ -497,11 +497,11 @@ public class JubileeAlertsSection : ComponentBase
             : L["Alerts_NextNotification", moment];
     }
 
-    /// <summary>Pose le rappel du jubilé suggéré, dans sa direction.</summary>
+    /// <summary>Sets the alert for a suggested jubilee, in its direction.</summary>
     private Task AddJubileeAsync(JubileeSuggestion s) => AddAsync(
         new AlertRequest(KindOf(s), s.Value, s.Unit, RemindDayBefore: remindDayBefore));
 
-    /// <summary>Pose le rappel de la saisie libre — dans la direction choisie, ou après l'événement s'il est passé.</summary>
+    /// <summary>Sets the alert typed in: in the chosen direction, or after the event once it has passed.</summary>
     private async Task AddCustomAsync()
     {
         if (customValue is not { } value)
@@ -518,9 +518,9 @@ public class JubileeAlertsSection : ComponentBase
     }
 
     /// <summary>
-    /// Pose le rappel via <see cref="IEventStore.CreateAlertAsync"/> et l'ajoute à la liste —
-    /// proposition rejetée, doublon ou plafond atteint : chaque cas reçoit son message.
-    /// Vrai s'il est en place.
+    /// Sets the alert through <see cref="IEventStore.CreateAlertAsync"/> and adds it to the list; a
+    /// rejected request, a duplicate and a reached limit each get their own message.
+    /// True when it is in place.
     /// </summary>
     private async Task<bool> AddAsync(AlertRequest request)
     {
@@ -539,7 +539,7 @@ public class JubileeAlertsSection : ComponentBase
                 ? ex.Errors
                 : new Dictionary<string, string[]> { ["Value"] = ex.Errors.Values.SelectMany(v => v).ToArray() };
         }
-        catch (ApiException ex) when (ex.Status == HttpStatusCode.Conflict)    // doublon ou plafond, garde-fou côté serveur
+        catch (ApiException ex) when (ex.Status == HttpStatusCode.Conflict)    // a duplicate or the limit, which the store guards
         {
             message = ex.Code == "duplicate" ? L["Alerts_Duplicate"] : L["Alerts_LimitReached"];
         }
